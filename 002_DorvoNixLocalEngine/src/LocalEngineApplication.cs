@@ -44,17 +44,17 @@ internal sealed class LocalEngineApplication : ApplicationContext
         }
         catch (Exception ex)
         {
-            WriteStartupError(ex);
+            WriteStartupError(_root, ex);
             _form.UpdateHealth(EngineHealth.Offline("Needs attention"));
             _trayIcon.Text = "DorvoNix - needs attention";
         }
     }
 
-    private void WriteStartupError(Exception error)
+    internal static void WriteStartupError(string root, Exception error)
     {
         try
         {
-            var logRoot = Path.Combine(_root, "logs");
+            var logRoot = Path.Combine(root, "logs");
             Directory.CreateDirectory(logRoot);
             File.AppendAllText(Path.Combine(logRoot, "app.err.log"), $"[{DateTimeOffset.Now:u}] {error}{Environment.NewLine}");
         }
