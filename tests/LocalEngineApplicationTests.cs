@@ -1,5 +1,5 @@
-using System.Collections.Concurrent;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using DorvoNix.LocalEngine;
 using Xunit;
 
@@ -101,56 +101,31 @@ public sealed class LocalEngineApplicationTests
 
     /// <summary>
     /// Starts the engine with these arguments, runs the check inside its message loop, then quits.
-    /// Every engine runs on the one UI thread: Mono's Windows Forms serves only the first thread
-    /// that ran a message loop.
     /// </summary>
-    private static void RunEngine(string[] args, Func<LocalEngineApplication, Task> check)
+    private static void RunEngine(string[] args, Func<LocalEngineApplication, Task> check) => TestInstall.OnUiThread(() =>
     {
         Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        UiThread.Add(() =>
+        using var engine = new LocalEngineApplication(args);
+        var timer = new System.Windows.Forms.Timer { Interval = 1 };
+        timer.Tick += async (_, _) =>
         {
-            using var engine = new LocalEngineApplication(args);
-            var timer = new System.Windows.Forms.Timer { Interval = 1 };
-            timer.Tick += async (_, _) =>
+            timer.Stop();
+            try
             {
-                timer.Stop();
-                try
-                {
-                    await check(engine);
-                }
-                catch (Exception error)
-                {
-                    failure = error;
-                }
+                await check(engine);
+            }
+            catch (Exception error)
+            {
+                failure = error;
+            }
 
-                engine.ExitThread();
-            };
-            timer.Start();
-            Application.Run(engine);
-            done.Set();
-        });
-        Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "the engine did not quit");
+            engine.ExitThread();
+        };
+        timer.Start();
+        Application.Run(engine);
         if (failure is not null)
         {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+            ExceptionDispatchInfo.Capture(failure).Throw();
         }
-    }
-
-    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
-
-    private static BlockingCollection<Action> StartUiThread()
-    {
-        var work = new BlockingCollection<Action>();
-        var thread = new Thread(() =>
-        {
-            foreach (var action in work.GetConsumingEnumerable())
-            {
-                action();
-            }
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return work;
-    }
+    });
 }

@@ -6,7 +6,7 @@ namespace DorvoNix.Tests;
 public sealed class SetupBrandTests
 {
     [Fact]
-    public void WordmarkPaintsBothWordsInTheBrandColoursAtItsPreferredSize()
+    public void WordmarkPaintsBothWordsInTheBrandColoursAtItsPreferredSize() => TestInstall.OnUiThread(() =>
     {
         SetupBrand.LoadFonts();
         using var wordmark = new SetupWordmarkControl { Font = SetupBrand.Font(20f, FontStyle.Bold) };
@@ -23,15 +23,15 @@ public sealed class SetupBrandTests
         Assert.NotEmpty(firstWord);
         Assert.NotEmpty(secondWord);
         Assert.True(firstWord.Max() < secondWord.Min(), "the second word starts where the first ends");
-    }
+    });
 
     [Fact]
-    public void FontFallsBackToTheSystemFontWhenNoBrandFontLoaded()
+    public void FontFallsBackToTheSystemFontWhenNoBrandFontLoaded() => TestInstall.OnUiThread(() =>
     {
         SetupBrand.LoadFonts();
 
         using var font = SetupBrand.Font(12f);
 
         Assert.Equal(SystemFonts.MessageBoxFont!.FontFamily.Name, font.FontFamily.Name);
-    }
+    });
 }

@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using DorvoNix.LocalEngine;
 using Xunit;
 
@@ -7,8 +9,8 @@ using Xunit;
 namespace DorvoNix.Tests;
 
 /// <summary>
-/// What the tests share: the browser stand-in on PATH, a free helper port for each test, and
-/// waiting for what the engine does in the background.
+/// What the tests share: the browser stand-in on PATH, a free helper port for each test, the one
+/// UI thread, and waiting for what the engine does in the background.
 /// </summary>
 internal static class TestInstall
 {
@@ -58,6 +60,51 @@ internal static class TestInstall
             Assert.True(waited < 60000, "timed out");
             await Task.Delay(100);
         }
+    }
+
+    /// <summary>
+    /// Runs the action on the UI thread that every Windows Forms test shares: Mono's Windows Forms
+    /// serves only the first thread that uses it.
+    /// </summary>
+    public static void OnUiThread(Action action)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        UiThread.Add(() =>
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception error)
+            {
+                failure = error;
+            }
+
+            done.Set();
+        });
+        Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "the UI thread did not finish");
+        if (failure is not null)
+        {
+            ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+    }
+
+    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var work = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            foreach (var action in work.GetConsumingEnumerable())
+            {
+                action();
+            }
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
     }
 
     private static string RepositoryRoot([CallerFilePath] string path = "") => Path.GetDirectoryName(Path.GetDirectoryName(path))!;
