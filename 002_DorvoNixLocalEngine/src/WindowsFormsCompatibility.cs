@@ -2,13 +2,12 @@ namespace DorvoNix.LocalEngine;
 
 /// <summary>
 /// Stands for the class that the .NET 6+ Windows Forms SDK generates from the project's settings.
+/// On net48 there is nothing left to set: Program.Main makes the same calls itself.
 /// </summary>
 internal static class ApplicationConfiguration
 {
     public static void Initialize()
     {
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
     }
 }
 
