@@ -6,7 +6,7 @@ using Xunit;
 namespace DorvoNix.Tests;
 
 /// <summary>
-/// Runs the engine as Program.Main joins it, on a UI thread of its own, from the test build's
+/// Runs the engine as Program.Main joins it, on the tests' shared UI thread, from the test build's
 /// folder, which holds the engine's installed files.
 /// </summary>
 public sealed class LocalEngineApplicationTests
