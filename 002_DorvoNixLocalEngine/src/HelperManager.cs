@@ -244,9 +244,11 @@ internal sealed class HelperManager : IDisposable
 
     private void StopOwnedHelper()
     {
-        // A process that has already exited is still referenced here and is left as it is.
+        // A process that has already exited is only released, so a restart does not leak it.
         if (_process is not { HasExited: false })
         {
+            _process?.Dispose();
+            _process = null;
             return;
         }
 
